@@ -1,8 +1,6 @@
 using LitMotion;
 using LitMotion.Extensions;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 public class Sandbox : MonoBehaviour

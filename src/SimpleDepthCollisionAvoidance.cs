@@ -65,7 +65,7 @@ public class SimpleDepthCollisionAvoidance : MonoBehaviour
             // The texture size is fixed here, so changing sampleRadius later depends on the
             // Reinitialize call in SampleAreaDepth. When no depth texture exists at start, none is
             // created.
-            readbackTexture = new Texture2D(textureSize, textureSize, TextureFormat.RFloat, false);
+            readbackTexture = new Texture2D(textureSize, textureSize, TextureFormat.RGBAFloat, false);
         }
     }
 

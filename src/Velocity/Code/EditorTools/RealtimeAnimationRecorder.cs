@@ -54,9 +54,8 @@ namespace Velocity.Code.EditorTools
             
             if (RecordOnStart)
             {
-                StartRecording();
-                // The coroutine syncs the mappers again one frame later. Its StartRecording call
-                // returns at once because recording is already running.
+                // The coroutine syncs the mappers again one frame later and starts recording then,
+                // so targets from mappers whose Start runs after this one are in the clip.
                 StartCoroutine(StartRecordingDelayed());
             }
         }
@@ -73,6 +72,8 @@ namespace Velocity.Code.EditorTools
         
         private void HandleInput()
         {
+            if (Input.GetKeyDown(StartRecordingKey)) StartRecording();
+            if (Input.GetKeyDown(StopRecordingKey)) StopRecording();
         }
         
         public void StartRecording()

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.VFX;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Velocity.Code.EditorTools
 {
@@ -10,6 +11,8 @@ namespace Velocity.Code.EditorTools
     /// </summary>
     public class VFXParameterHandler : IParameterHandler
     {
+        private readonly List<string> knownParameters = new List<string>();
+
         /// <summary>
         /// Check if this handler can handle VisualEffect components
         /// </summary>
@@ -236,6 +239,7 @@ namespace Velocity.Code.EditorTools
                 Debug.LogWarning($"Failed to get VFX exposed parameters: {e.Message}");
             }
             
+            properties.AddRange(knownParameters.Where(name => !properties.Contains(name)));
             return properties.ToArray();
         }
         
@@ -285,6 +289,7 @@ namespace Velocity.Code.EditorTools
         
         public void AddKnownParameter(string parameterName)
         {
+            if (!knownParameters.Contains(parameterName)) knownParameters.Add(parameterName);
         }
         
         /// <summary>
