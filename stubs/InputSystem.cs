@@ -44,13 +44,6 @@ namespace UnityEngine.InputSystem
             return device;
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            Gamepad.devices.Remove(device as Gamepad);
-            if (Gamepad.current == device)
-                Gamepad.current = Gamepad.devices.Count > 0 ? Gamepad.devices[^1] : null;
-        }
-
         internal static void Reset()
         {
             Gamepad.devices.Clear();

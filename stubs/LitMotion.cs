@@ -142,12 +142,11 @@ namespace LitMotion
         /// to their start, latest first, then the begun ones in order, so the latest begun wins.</summary>
         public MotionHandle Run()
         {
-            var list = items.ToList();
             return new MotionHandle(new Motion(end, t =>
             {
-                foreach (var (motion, offset) in list.Where(i => i.offset > t).Reverse())
+                foreach (var (motion, offset) in items.Where(i => i.offset > t).Reverse())
                     motion.apply(0);
-                foreach (var (motion, offset) in list.Where(i => i.offset <= t))
+                foreach (var (motion, offset) in items.Where(i => i.offset <= t))
                     motion.apply(Math.Clamp(t - offset, 0, motion.duration));
             }));
         }

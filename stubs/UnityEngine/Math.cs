@@ -187,13 +187,5 @@ namespace UnityEngine
             a[1, 0] * v.x + a[1, 1] * v.y + a[1, 2] * v.z + a[1, 3] * v.w,
             a[2, 0] * v.x + a[2, 1] * v.y + a[2, 2] * v.z + a[2, 3] * v.w,
             a[3, 0] * v.x + a[3, 1] * v.y + a[3, 2] * v.z + a[3, 3] * v.w);
-
-        public override string ToString()
-        {
-            var rows = new string[4];
-            for (int i = 0; i < 4; i++)
-                rows[i] = Format.Join("F3", m[i, 0], m[i, 1], m[i, 2], m[i, 3]);
-            return string.Join(" ", rows);
-        }
     }
 }

@@ -58,7 +58,6 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
         /// <summary>Calls the named method on every MonoBehaviour of this object, as the editor does
         /// for OnValidate after an inspector change.</summary>

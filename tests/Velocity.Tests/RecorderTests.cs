@@ -155,7 +155,8 @@ public class RecorderTests : SceneTest
         recorder.AddRecordingTarget(sparks, new List<string> { "VisualEffect.Rate" });
         recorder.AddRecordingTarget(post, new List<string> { "Glow.intensity" });
         recorder.AddRecordingTarget(post, new List<string> { "Volume.Glow.intensity" });
-        recorder.AddRecordingTarget(knob, new List<string> { "Dial.clicks" });
+        // The default handler has no "grayscale" part for a colour, so that one is read by reflection.
+        recorder.AddRecordingTarget(knob, new List<string> { "Dial.clicks", "Dial.tint.grayscale" });
         recorder.AddRecordingTarget(outsider, new List<string> { "Transform.localPosition.x" });
         recorder.StartRecording();
         Frames(2);
@@ -166,8 +167,10 @@ public class RecorderTests : SceneTest
             ("Sparks", typeof(VisualEffect), "Rate"),
             ("Post", typeof(Volume), "profile.components.Array.data[0].intensity.value"),
             ("Sparks/Knob", typeof(Dial), "clicks"),
+            ("Sparks/Knob", typeof(Dial), "tint.grayscale"),
         }, clip.curves.Select(c => (c.relativePath, c.type, c.propertyName)));
         Assert.Equal(3f, clip.curves[2].curve.keys[0].value);
+        Assert.Equal(1f, clip.curves[3].curve.keys[0].value, 4);
         Assert.Contains((LogType.Warning, "Target object not found for path: Outsider"), Logs);
         Assert.Contains((LogType.Warning, "Component Glow not found on Post"), Logs);
     }
