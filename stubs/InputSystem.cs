@@ -27,6 +27,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonSouth { get; } = new ButtonControl();
         public ButtonControl buttonEast { get; } = new ButtonControl();
         public ButtonControl buttonNorth { get; } = new ButtonControl();
+        public ButtonControl buttonWest { get; } = new ButtonControl();
         public ButtonControl aButton => buttonSouth;
         public ButtonControl bButton => buttonEast;
     }

@@ -234,21 +234,24 @@ public class ParameterMappingTests : SceneTest
         var pad = InputSystem.AddDevice<Gamepad>("Pad One");
         mapper.AddParameter(rig.transform, "localPosition.y", GamepadAxis.DPadY);
         mapper.AddParameter(rig.transform, "localPosition.z", GamepadAxis.ButtonC);
+        mapper.AddParameter(rig.transform, "localPosition.x", GamepadAxis.ButtonD);
         mapper.parameters.ForEach(p => p.smoothing = 0);
 
         pad.dpad.Set(new Vector2(0, 1));
         pad.buttonNorth.Set(1f);
+        pad.buttonEast.Set(1f);
         Frames(1);
         Assert.Contains((LogType.Warning, "Gamepad index 1 not found, using first available gamepad"), Logs);
         Assert.Equal("Connected: Pad One", mapper.GetGamepadInfo());
-        Assert.Equal(new Vector3(0, 1, 1), rig.transform.localPosition);
+        Assert.Equal(new Vector3(0.5f, 1, 1), rig.transform.localPosition);
         Assert.Contains("Rig.localPosition.y: 1.00", GUILayout.labels);
 
         mapper.EnableParameter(1, false);
         pad.dpad.Set(new Vector2(0, -0.09f));
         pad.buttonNorth.Set(0f);
+        pad.buttonWest.Set(1f);
         Frames(1);
-        Assert.Equal(new Vector3(0, 0.5f, 1), rig.transform.localPosition);
+        Assert.Equal(new Vector3(1, 0.5f, 1), rig.transform.localPosition);
 
         mapper.enableInput = false;
         pad.dpad.Set(new Vector2(0, -1));
@@ -256,7 +259,7 @@ public class ParameterMappingTests : SceneTest
         Assert.Equal(0.5f, rig.transform.localPosition.y);
 
         mapper.RemoveParameter(0);
-        Assert.False(Assert.Single(mapper.parameters).enabled);
+        Assert.False(mapper.parameters[0].enabled);
         InputSystem.AddDevice<Gamepad>("Pad Two");
         mapper.RefreshGamepadConnection();
         Assert.Equal("Connected: Pad Two", mapper.GetGamepadInfo());

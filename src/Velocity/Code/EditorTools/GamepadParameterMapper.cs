@@ -326,7 +326,7 @@ namespace Velocity.Code.EditorTools
                 GamepadAxis.ButtonA => currentGamepad.aButton.ReadValue(),
                 GamepadAxis.ButtonB => currentGamepad.bButton.ReadValue(),
                 GamepadAxis.ButtonC => currentGamepad.buttonNorth.ReadValue(), // Y button
-                GamepadAxis.ButtonD => currentGamepad.buttonEast.ReadValue(),
+                GamepadAxis.ButtonD => currentGamepad.buttonWest.ReadValue(),
                 _ => 0f
             };
         }
