@@ -259,6 +259,7 @@ public class ParameterMappingTests : SceneTest
         Assert.Equal(0.5f, rig.transform.localPosition.y);
 
         mapper.RemoveParameter(0);
+        Assert.Equal(2, mapper.parameters.Count);
         Assert.False(mapper.parameters[0].enabled);
         InputSystem.AddDevice<Gamepad>("Pad Two");
         mapper.RefreshGamepadConnection();
