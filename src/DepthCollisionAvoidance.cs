@@ -112,6 +112,9 @@ public class DepthCollisionAvoidance : MonoBehaviour
             return data;
         }
 
+        // Also covers a depth texture assigned after Start.
+        if (readbackTexture == null) InitializeReadbackTexture();
+
         float linearDepth = SampleDepthTexture();
         currentLinearDepth = linearDepth;
         
@@ -147,8 +150,8 @@ public class DepthCollisionAvoidance : MonoBehaviour
     }
 
     /// <summary>
-    /// Probes points along the path one lookahead apart in equal steps; true when any point
-    /// projects onto a pixel nearer than the hard threshold.
+    /// Probes points along the path one lookahead apart in equal steps; true when any point is
+    /// within the hard threshold of the surface on the pixel it projects onto.
     /// </summary>
     bool CheckMovementBlocking(Vector3 intendedVelocity)
     {
@@ -171,8 +174,9 @@ public class DepthCollisionAvoidance : MonoBehaviour
             float time = step * stepTime;
             Vector3 checkPos = cameraPos + intendedVelocity * time;
             
-            // Sample depth at the predicted position
-            float predictedDepth = SampleDepthAtWorldPosition(checkPos);
+            // Depth left at the predicted position: the surface on its pixel less the distance
+            // travelled to get there
+            float predictedDepth = SampleDepthAtWorldPosition(checkPos) - (intendedVelocity * time).magnitude / maxRaymarchDistance;
             
             // If any point along the path is too close, block movement
             if (predictedDepth < hardCollisionThreshold)
@@ -247,7 +251,7 @@ public class DepthCollisionAvoidance : MonoBehaviour
             float t = Mathf.InverseLerp(hardCollisionThreshold, speedLimitThreshold, linearDepth);
             
             // Apply curve to make speed reduction more gradual near the hard threshold
-            t = Mathf.Pow(t, 1f / speedLimitCurve);
+            t = Mathf.Pow(t, speedLimitCurve);
             
             // Interpolate between min and max speed
             return Mathf.Lerp(minForwardSpeed, maxForwardSpeed, t);
@@ -406,8 +410,11 @@ public class DepthCollisionAvoidance : MonoBehaviour
         GUILayout.BeginArea(new Rect(Screen.width - 320, 10, 310, 400));
         
         GUILayout.Label("Linear Depth Collision Avoidance", GUI.skin.box);
-        // Samples the depth texture again on every GUI event, separately from any movement call.
+        // Samples the depth texture again on every GUI event, separately from any movement call,
+        // and keeps the IsBlocked flag that the last movement call cached.
+        bool blockedByMovement = isBlocked;
         var collisionData = GetCollisionData();
+        isBlocked = blockedByMovement;
         GUILayout.Label($"Linear Depth: {collisionData.linearDepth:F4}");
         GUILayout.Label($"World Distance: {collisionData.worldSpaceDistance:F2} units");
         GUILayout.Label($"Max Allowed Speed: {collisionData.maxAllowedSpeed:F2}");

@@ -111,11 +111,11 @@ public class GamepadFlightController : MonoBehaviour
 
     private void Update()
     {
-        // Keeps polling for a pad that connects after start; no movement or rotation happens until
-        // one is found.
+        // Follows the current pad, so one that connects after start or replaces an unplugged one
+        // takes over; no movement or rotation happens while there is none.
+        gamepad = Gamepad.current;
         if (gamepad == null)
         {
-            gamepad = Gamepad.current;
             return;
         }
 

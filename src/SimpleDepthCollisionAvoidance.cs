@@ -63,8 +63,8 @@ public class SimpleDepthCollisionAvoidance : MonoBehaviour
         {
             int textureSize = sampleRadius * 2 + 1;
             // The texture size is fixed here, so changing sampleRadius later depends on the
-            // Reinitialize call in SampleAreaDepth. When no depth texture exists at start, none is
-            // created.
+            // Reinitialize call in SampleAreaDepth. When no depth texture exists at start, the
+            // first sample creates it.
             readbackTexture = new Texture2D(textureSize, textureSize, TextureFormat.RGBAFloat, false);
         }
     }
@@ -155,6 +155,7 @@ public class SimpleDepthCollisionAvoidance : MonoBehaviour
         
         // Sample small area around center pixel
         int textureSize = sampleRadius * 2 + 1;
+        if (readbackTexture == null) readbackTexture = new Texture2D(textureSize, textureSize, TextureFormat.RGBAFloat, false);
         readbackTexture.Reinitialize(textureSize, textureSize);
         // Reads a (2r+1)-pixel square centred on the texture; with the default radius of 15 that
         // is 31x31 pixels starting 15 pixels left of and below the centre. The depth texture must

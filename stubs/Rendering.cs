@@ -1,6 +1,7 @@
 // Stand-in for the render pipeline's Volume framework (UnityEngine.Rendering): a Volume holds a
 // VolumeProfile, whose effects (VolumeComponents, declared by a run as an HDRP user would) keep
-// their settings in public VolumeParameter fields with a `value`. Nothing is rendered.
+// their settings in public VolumeParameter fields with a `value` and an `overrideState`. Nothing is
+// rendered.
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
@@ -17,7 +18,10 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject { }
 
-    public abstract class VolumeParameter { }
+    public abstract class VolumeParameter
+    {
+        public bool overrideState { get; set; }
+    }
 
     public class VolumeParameter<T> : VolumeParameter
     {

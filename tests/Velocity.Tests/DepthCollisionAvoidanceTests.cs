@@ -21,7 +21,11 @@ public class DepthCollisionAvoidanceTests : SceneTest
     [Fact]
     public void SurfaceAheadSlowsThenBlocksForwardMotionWhileSidewaysStays()
     {
+        // The depth image is handed over only after Start.
+        var depth = avoidance.depthTexture;
+        avoidance.depthTexture = null;
         Frames(1);
+        avoidance.depthTexture = depth;
         var wanted = new Vector3(2, 0, 10);
         Near(wanted, avoidance.ApplySpeedLimits(wanted));
 
@@ -43,17 +47,17 @@ public class DepthCollisionAvoidanceTests : SceneTest
     {
         Frames(1);
         // Half size round(0.05 * 64 / 2) = 2 pixels: a 5x5 square around (32, 32).
-        avoidance.depthTexture.SetPixel(34, 30, new Color(0, 0, 0, 0.05f + 0.25f * 0.125f));
+        avoidance.depthTexture.SetPixel(34, 30, new Color(0, 0, 0, 0.05f + 0.25f * 0.5f));
         avoidance.depthTexture.SetPixel(35, 32, new Color(0, 0, 0, 0.01f));
 
         var data = avoidance.GetCollisionData();
-        Assert.Equal(0.08125f, data.linearDepth, 5);
-        Assert.Equal(8.125f, data.worldSpaceDistance, 3);
-        // t = 0.125 on the curve 3 gives 0.5, half way from 0.1 to 10.
-        Assert.Equal(5.05f, data.maxAllowedSpeed, 3);
+        Assert.Equal(0.175f, data.linearDepth, 5);
+        Assert.Equal(17.5f, data.worldSpaceDistance, 3);
+        // t = 0.5 on the curve 3 gives 0.125, an eighth of the way from 0.1 to 10.
+        Assert.Equal(1.3375f, data.maxAllowedSpeed, 3);
         Assert.True(data.isSpeedLimited);
         Assert.False(data.isInDangerZone);
-        Near(new Vector3(0, 0, 5.05f), data.recommendedVelocity);
+        Near(new Vector3(0, 0, 1.3375f), data.recommendedVelocity);
 
         avoidance.depthTexture.SetPixel(32, 32, new Color(0, 0, 0, 0.04f));
         data = avoidance.GetCollisionData();
@@ -86,6 +90,10 @@ public class DepthCollisionAvoidanceTests : SceneTest
         Assert.Equal(0f, data.maxAllowedSpeed);
         Assert.Equal(1f, data.linearDepth);
         Assert.False(avoidance.GetCollisionData(new Vector3(10, 0, 5)).isBlocked);
+
+        // A wall 5.2 units ahead is past the hard threshold of 5 now, but not after 0.05 s at 10.
+        Fill(avoidance.depthTexture, 0.052f);
+        Assert.True(avoidance.GetCollisionData(new Vector3(10, 0, 0)).isBlocked);
 
         Fill(avoidance.depthTexture, 0.01f);
         Assert.False(avoidance.GetCollisionData(new Vector3(1, 0, -30)).isBlocked, "off screen");

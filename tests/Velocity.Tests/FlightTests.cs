@@ -186,7 +186,10 @@ public class FlightTests : SceneTest
         var image = avoidance.depthTexture;
         image.SetPixel(32 + 5, 32 - 5, new Color(0, 0, 0, 0.25f));
         image.SetPixel(32 + 6, 32, new Color(0, 0, 0, 0.0001f));
+        // The depth image is handed over only after Start.
+        avoidance.depthTexture = null;
         Frames(1);
+        avoidance.depthTexture = image;
 
         var data = avoidance.GetCollisionData(new Vector3(0, 0, 1000));
         Assert.Equal(MathF.Sqrt(0.249f / 0.999f), data.speedFactor, 4);

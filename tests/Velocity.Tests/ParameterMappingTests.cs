@@ -12,6 +12,7 @@ public class Dial : MonoBehaviour
     public int clicks;
     public bool on;
     public Color tint = Color.white;
+    public DayOfWeek day;
 }
 
 public class Glow : VolumeComponent
@@ -23,6 +24,8 @@ public class Glow : VolumeComponent
 }
 
 public class Haze : VolumeComponent { }
+
+public class Lever : MonoBehaviour { }
 
 public class ParameterMappingTests : SceneTest
 {
@@ -72,7 +75,7 @@ public class ParameterMappingTests : SceneTest
 
     class Custom : IParameterHandler
     {
-        public bool CanHandle(Component component) => true;
+        public bool CanHandle(Component component) => component is Lever;
         public bool IsPropertySupported(Component component, string propertyPath) => true;
         public float GetValue(Component component, string propertyPath) => 7f;
         public void SetValue(Component component, string propertyPath, float value) { }
@@ -83,7 +86,7 @@ public class ParameterMappingTests : SceneTest
     }
 
     [Fact]
-    public void RegistryTriesVolumeThenEffectThenDefaultThenCustomHandlers()
+    public void RegistryTriesCustomThenVolumeThenEffectThenDefaultHandlers()
     {
         var gameObject = new GameObject("Holder");
         Assert.IsType<HDRPVolumeParameterHandler>(ParameterHandlerRegistry.GetHandler(VolumeWithGlow(gameObject)));
@@ -95,7 +98,8 @@ public class ParameterMappingTests : SceneTest
         ParameterHandlerRegistry.RegisterHandler(custom);
         ParameterHandlerRegistry.RegisterHandler(custom);
         Assert.Equal(before + 1, ParameterHandlerRegistry.GetAllHandlers().Count());
-        Assert.Same(custom, ParameterHandlerRegistry.GetAllHandlers().Last());
+        Assert.Same(custom, ParameterHandlerRegistry.GetAllHandlers().First());
+        Assert.Same(custom, ParameterHandlerRegistry.GetHandler(gameObject.AddComponent<Lever>()));
         Assert.IsType<DefaultParameterHandler>(ParameterHandlerRegistry.GetHandler(gameObject.transform));
     }
 
@@ -116,6 +120,9 @@ public class ParameterMappingTests : SceneTest
         Assert.False(dial.on);
         handler.SetValue(dial, "on", 0.6f);
         Assert.Equal(1f, handler.GetValue(dial, "on"));
+        handler.SetValue(dial, "day", 2.4f);
+        Assert.Equal(DayOfWeek.Tuesday, dial.day);
+        Assert.Equal(2f, handler.GetValue(dial, "day"));
         handler.SetValue(dial, "tint.g", 0.25f);
         Assert.Equal(new Color(1, 0.25f, 1), dial.tint);
 
@@ -149,6 +156,7 @@ public class ParameterMappingTests : SceneTest
 
         Assert.True(handler.IsPropertySupported(effect, "Offset.z"));
         Assert.False(handler.IsPropertySupported(effect, "Offset.w"));
+        Assert.False(handler.IsPropertySupported(effect, "Offset"));
         Assert.False(handler.IsPropertySupported(effect, "Unknown"));
         Assert.Equal(0f, handler.GetValue(effect, "Rate.x"));
 
@@ -170,6 +178,7 @@ public class ParameterMappingTests : SceneTest
 
         handler.SetValue(volume, "Glow.intensity", 3.5f);
         Assert.Equal(3.5f, glow.intensity.value);
+        Assert.True(glow.intensity.overrideState);
         handler.SetValue(volume, "Glow.tint.b", 0.5f);
         Assert.Equal(0.5f, handler.GetValue(volume, "Glow.tint.b"));
         handler.SetValue(volume, "Glow.passes", 3.6f);
@@ -184,7 +193,7 @@ public class ParameterMappingTests : SceneTest
             handler.GetSupportedProperties(volume));
         Assert.Equal("HDRP.Glow.intensity", handler.GetDisplayName(volume, "Glow.intensity"));
         Assert.Equal(typeof(Volume), handler.GetAnimationComponentType(volume, "Glow.intensity"));
-        Assert.Equal("profile.components.Array.data[1].tint.r.value", handler.GetAnimationPropertyPath(volume, "Glow.tint.r"));
+        Assert.Equal("profile.components.Array.data[1].tint.value.r", handler.GetAnimationPropertyPath(volume, "Glow.tint.r"));
         Assert.Null(handler.GetAnimationPropertyPath(volume, "Bloom.intensity"));
     }
 

@@ -187,6 +187,7 @@ public class RecorderTests : SceneTest
         mapper.AddParameter(lamp.transform, "nothing", GamepadAxis.LeftStickY);
 
         mapper.SyncWithRecorder();
+        mapper.SyncWithRecorder();
         var target = Assert.Single(recorder.RecordingTargets);
         Assert.Same(lamp, target.GameObject);
         Assert.Equal(new[] { "Transform.localPosition.x", "Transform.localPosition.y", "Transform.localPosition.z",

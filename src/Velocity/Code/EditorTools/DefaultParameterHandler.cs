@@ -248,9 +248,8 @@ namespace Velocity.Code.EditorTools
         }
 
         /// <summary>
-        /// Enums count as animatable, but ConvertToFloat maps them to 0 and ConvertFromFloat
-        /// returns a boxed float that does not match the enum type, so the reflection setter throws
-        /// and the outer catch discards it.
+        /// Enums count as animatable through their underlying number, which ConvertToFloat and
+        /// ConvertFromFloat read and write.
         /// </summary>
         private bool IsAnimatableType(Type type, string subProperty = null)
         {
@@ -408,13 +407,14 @@ namespace Velocity.Code.EditorTools
                 int i => i,
                 double d => (float)d,
                 bool b => b ? 1f : 0f,
+                Enum e => Convert.ToSingle(e),
                 _ => 0f
             };
         }
 
         /// <summary>
-        /// int rounds to the nearest integer, e.g. 2.6 becomes 3; bool is true only above 0.5. Any
-        /// other type gets the raw float back, which the setter may reject.
+        /// int and enums round to the nearest integer, e.g. 2.6 becomes 3; bool is true only above
+        /// 0.5. Any other type gets the raw float back, which the setter may reject.
         /// </summary>
         private object ConvertFromFloat(float value, Type targetType)
         {
@@ -422,6 +422,7 @@ namespace Velocity.Code.EditorTools
             if (targetType == typeof(int)) return Mathf.RoundToInt(value);
             if (targetType == typeof(double)) return (double)value;
             if (targetType == typeof(bool)) return value > 0.5f;
+            if (targetType.IsEnum) return Enum.ToObject(targetType, Mathf.RoundToInt(value));
 
             return value;
         }

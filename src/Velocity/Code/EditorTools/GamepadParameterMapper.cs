@@ -85,8 +85,8 @@ namespace Velocity.Code.EditorTools
         }
 
         /// <summary>
-        /// Only targets whose GameObject name contains "[GamepadMapper]" are removed first. Targets
-        /// added earlier for other objects stay, so repeated calls can add duplicate targets.
+        /// Targets on the objects this mapper drives are removed first, as in
+        /// SetupRecorderIntegration, so repeated calls keep one target per object.
         /// </summary>
         public void SyncWithRecorder()
         {
@@ -97,7 +97,7 @@ namespace Velocity.Code.EditorTools
             // Remove existing mapper targets
             recorder.RecordingTargets.RemoveAll(target =>
                 target.GameObject != null &&
-                target.GameObject.name.Contains("[GamepadMapper]"));
+                parameters.Any(p => p.component != null && p.component.gameObject == target.GameObject));
 
             // Group parameters by GameObject for consolidated recording targets
             var groupedParams = parameters

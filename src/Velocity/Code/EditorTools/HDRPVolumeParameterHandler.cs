@@ -51,9 +51,11 @@ namespace Velocity.Code.EditorTools
                 if (field != null)
                 {
                     var parameter = field.GetValue(volumeComponent);
-                    // The sub-property is passed along but not checked here, so
-                    // "Bloom.intensity.q" passes as long as the parameter itself is valid.
-                    return IsValidVolumeParameter(parameter, subProperty);
+                    // A sub-property must be one of the channels listed for the parameter's value,
+                    // so "Bloom.intensity.q" and "Bloom.tint.q" are unsupported.
+                    var channels = new List<string>();
+                    AddSubProperties(channels, "", parameter);
+                    return IsValidVolumeParameter(parameter, subProperty) && (subProperty == null || channels.Contains("." + subProperty));
                 }
             }
             catch (Exception ex)
@@ -382,8 +384,10 @@ namespace Velocity.Code.EditorTools
                     newValueTyped = ConvertFromFloat(newValue, currentValue.GetType());
                 }
 
-                // Set the value back to the parameter
+                // Set the value back to the parameter and turn its override on, since the volume
+                // ignores a parameter whose override is off
                 valueProp.SetValue(parameter, newValueTyped);
+                type.GetProperty("overrideState")?.SetValue(parameter, true);
                 // Returning the parameter, not the new value, lets SetValue write the same
                 // instance back into the field.
                 return parameter;
@@ -600,9 +604,9 @@ namespace Velocity.Code.EditorTools
                 if (parts.Length < 2) return null;
 
                 string effectName = parts[0];
-                // Everything after the effect name is kept, so "Bloom.tint.r" gives parameter path
-                // "tint.r".
-                string parameterName = string.Join(".", parts, 1, parts.Length - 1); // Join remaining parts for sub-properties
+                // A channel follows the parameter's value, so "Bloom.tint.r" gives "tint.value.r".
+                string parameterName = parts[1];
+                string channel = parts.Length > 2 ? "." + parts[2] : "";
 
                 // Find the effect index in the profile
                 for (int i = 0; i < volume.profile.components.Count; i++)
@@ -610,8 +614,8 @@ namespace Velocity.Code.EditorTools
                     var component_item = volume.profile.components[i];
                     if (component_item != null && component_item.GetType().Name == effectName)
                     {
-                        // HDRP volume profile animation path format: "profile.components.Array.data[0].parameterName.value"
-                        return $"profile.components.Array.data[{i}].{parameterName}.value";
+                        // HDRP volume profile animation path format: "profile.components.Array.data[0].parameterName.value.channel"
+                        return $"profile.components.Array.data[{i}].{parameterName}.value{channel}";
                     }
                 }
             }

@@ -64,9 +64,9 @@ namespace Velocity.Code.EditorTools
             Initialize();
             if (!handlers.Contains(handler))
             {
-                // Custom handlers go after the built-ins, so one is only chosen when no earlier
-                // handler claims the component.
-                handlers.Add(handler);
+                // Custom handlers go before the built-ins, so one is chosen for every component it
+                // claims, ahead of the default handler that claims nearly all of them.
+                handlers.Insert(0, handler);
             }
         }
     }

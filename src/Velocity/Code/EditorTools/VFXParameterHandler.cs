@@ -29,17 +29,15 @@ namespace Velocity.Code.EditorTools
             VisualEffect vfx = component as VisualEffect;
             if (vfx == null) return false;
             
-            // Accepts an exposed name, or "Name.axis" where the axis exists on that vector. Any
-            // exception from the lookups counts as unsupported.
+            // Accepts an exposed float, int or bool name, or "Name.axis" where the axis exists on
+            // that vector; a vector has no single value to read or write. Any exception from the
+            // lookups counts as unsupported.
             try
             {
                 // Check if it's an exposed property (most common for control)
                 return vfx.HasFloat(propertyPath) || 
                        vfx.HasInt(propertyPath) || 
                        vfx.HasBool(propertyPath) ||
-                       vfx.HasVector2(propertyPath) ||
-                       vfx.HasVector3(propertyPath) ||
-                       vfx.HasVector4(propertyPath) ||
                        // Handle vector component properties (like BaseColor.x, BaseColor.y, etc.)
                        IsVectorSubProperty(vfx, propertyPath);
             }
