@@ -63,19 +63,15 @@ public class RaymarchingRenderer : MonoBehaviour
             depthNormalTexture == null || colorDataTexture == null)
             return;
 
-        // The variable names here do not match their contents: this holds the world-to-camera
-        // (view) matrix, and the next line holds the plain projection matrix.
-        Matrix4x4 cameraToWorldMatrix = targetCamera.worldToCameraMatrix;
-        Matrix4x4 _CameraInverseProjection = targetCamera.projectionMatrix;
+        Matrix4x4 worldToCameraMatrix = targetCamera.worldToCameraMatrix;
+        Matrix4x4 projectionMatrix = targetCamera.projectionMatrix;
         // Projection times view, so a world point maps to clip space as VP * p.
-        Matrix4x4 VP = _CameraInverseProjection * cameraToWorldMatrix;
+        Matrix4x4 VP = projectionMatrix * worldToCameraMatrix;
 
-        // The camera-to-world matrix sent here comes straight from the camera, not from the local
-        // variable above.
         raymarchShader.SetMatrix("_CameraToWorld", targetCamera.cameraToWorldMatrix);
         // Inverted here so the shader can turn clip-space coordinates back into view-space ray
         // directions.
-        raymarchShader.SetMatrix("_CameraInverseProjection", _CameraInverseProjection.inverse);
+        raymarchShader.SetMatrix("_CameraInverseProjection", projectionMatrix.inverse);
         raymarchShader.SetMatrix("UNITY_MATRIX_VP", VP);
         raymarchShader.SetVector("_CameraPosition", targetCamera.transform.position);
         raymarchShader.SetFloat("_MaxDistance", maxDistance);
