@@ -183,12 +183,12 @@ public class GamepadFlightController : MonoBehaviour
         movementInput.y = rightTrigger - leftTrigger; // Up/down (triggers)
 
         // Transform movement to object's local space
-        Vector3 currentForward = controlledTransform.TransformDirection(movementInput);
+        Vector3 worldMovement = controlledTransform.TransformDirection(movementInput);
 
         // Trigger input is added to the stick input before scaling, so diagonal input with the
         // triggers held can exceed moveSpeed. Full forward plus full climb gives about 1.41 times
         // moveSpeed.
-        targetVelocity = currentForward * moveSpeed;
+        targetVelocity = worldMovement * moveSpeed;
         
         // Add gravity if enabled
         if (useGravity)
