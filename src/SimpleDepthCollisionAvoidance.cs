@@ -209,14 +209,13 @@ public class SimpleDepthCollisionAvoidance : MonoBehaviour
             return false;
 
         // Calculate depth change over next physics step
-        float deltaTime = Time.deltaTime;
-        float distanceTraveled = forwardMovement * deltaTime;
+        float distanceTraveled = forwardMovement * Time.deltaTime;
         // Converts world units travelled into the 0-1 depth scale. At 10 units per second, a 0.016
         // s frame and a distance of 100, the step is 0.16 units, or 0.0016 in depth.
-        float depthChangePerUnit = distanceTraveled / maxRaymarchDistance;
+        float depthChange = distanceTraveled / maxRaymarchDistance;
         
         // Predict depth after next step
-        float predictedDepth = currentDepthAhead - depthChangePerUnit;
+        float predictedDepth = currentDepthAhead - depthChange;
         
         // Block if next step would put us within stop distance
         return predictedDepth < stopDistance;
@@ -231,9 +230,7 @@ public class SimpleDepthCollisionAvoidance : MonoBehaviour
         float normalizedDistance = Mathf.InverseLerp(stopDistance, 1f, depthAhead);
         // An exponent of 1/curve above 1 lifts the curve. With curve 2, a normalized distance of
         // 0.25 gives a factor of 0.5.
-        float speedFactor = Mathf.Pow(normalizedDistance, 1f / speedCurve);
-        
-        return speedFactor;
+        return Mathf.Pow(normalizedDistance, 1f / speedCurve);
     }
 
     /// <summary>
