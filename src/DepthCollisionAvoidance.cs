@@ -279,12 +279,12 @@ public class DepthCollisionAvoidance : MonoBehaviour
         
         // Half-size in pixels from the radius and width; radius 0.05 on a 1024-wide texture gives
         // 26, a 53x53 square. At least 1 keeps the region from collapsing.
-        int sampleSizePx = Mathf.Max(1, Mathf.RoundToInt(sampleRadius * depthTexture.width * 0.5f));
-        int startX = Mathf.Max(0, centerX - sampleSizePx);
-        int startY = Mathf.Max(0, centerY - sampleSizePx);
+        int sampleHalfSizePx = Mathf.Max(1, Mathf.RoundToInt(sampleRadius * depthTexture.width * 0.5f));
+        int startX = Mathf.Max(0, centerX - sampleHalfSizePx);
+        int startY = Mathf.Max(0, centerY - sampleHalfSizePx);
         // Clamping to the texture edges keeps the ReadPixels rectangle in bounds.
-        int endX = Mathf.Min(depthTexture.width - 1, centerX + sampleSizePx);
-        int endY = Mathf.Min(depthTexture.height - 1, centerY + sampleSizePx);
+        int endX = Mathf.Min(depthTexture.width - 1, centerX + sampleHalfSizePx);
+        int endY = Mathf.Min(depthTexture.height - 1, centerY + sampleHalfSizePx);
         
         int sampleWidth = endX - startX + 1;
         int sampleHeight = endY - startY + 1;
