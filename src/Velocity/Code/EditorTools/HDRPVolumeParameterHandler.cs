@@ -611,8 +611,8 @@ namespace Velocity.Code.EditorTools
                 // Find the effect index in the profile
                 for (int i = 0; i < volume.profile.components.Count; i++)
                 {
-                    var component_item = volume.profile.components[i];
-                    if (component_item != null && component_item.GetType().Name == effectName)
+                    var profileComponent = volume.profile.components[i];
+                    if (profileComponent != null && profileComponent.GetType().Name == effectName)
                     {
                         // HDRP volume profile animation path format: "profile.components.Array.data[0].parameterName.value.channel"
                         return $"profile.components.Array.data[{i}].{parameterName}.value{channel}";
