@@ -385,7 +385,7 @@ namespace Velocity.Code.EditorTools
             }
             
             // Fallback to original implementation for backwards compatibility
-            Debug.Log($"[RECORDER] Falling back to standard property access");
+            Debug.Log("[RECORDER] Falling back to standard property access");
             return GetStandardPropertyValue(component, specificProperty);
         }
         
@@ -424,7 +424,7 @@ namespace Velocity.Code.EditorTools
                 }
                 else if (vfx.HasVector2(propertyName))
                 {
-                    UnityEngine.Vector2 vec2Value = vfx.GetVector2(propertyName);
+                    Vector2 vec2Value = vfx.GetVector2(propertyName);
                     Debug.Log($"VFX Vector2 property {propertyName} = {vec2Value} (returning magnitude)");
                     return vec2Value.magnitude;
                 }
@@ -447,7 +447,7 @@ namespace Velocity.Code.EditorTools
                     // List available exposed properties for debugging
                     if (vfx.visualEffectAsset != null)
                     {
-                        var exposedProperties = new List<UnityEngine.VFX.VFXExposedProperty>();
+                        var exposedProperties = new List<VFXExposedProperty>();
                         vfx.visualEffectAsset.GetExposedProperties(exposedProperties);
                         foreach (var prop in exposedProperties)
                         {
@@ -541,14 +541,14 @@ namespace Velocity.Code.EditorTools
             // give 0.
             if (value == null) return 0f;
             
-            if (value is float) return (float)value;
-            if (value is int) return (int)value;
-            if (value is bool) return (bool)value ? 1f : 0f;
-            if (value is double) return (float)(double)value;
-            if (value is Vector2) return ((Vector2)value).magnitude;
-            if (value is Vector3) return ((Vector3)value).magnitude;
-            if (value is Vector4) return ((Vector4)value).magnitude;
-            if (value is Color) return ((Color)value).grayscale;
+            if (value is float f) return f;
+            if (value is int i) return i;
+            if (value is bool b) return b ? 1f : 0f;
+            if (value is double d) return (float)d;
+            if (value is Vector2 v2) return v2.magnitude;
+            if (value is Vector3 v3) return v3.magnitude;
+            if (value is Vector4 v4) return v4.magnitude;
+            if (value is Color color) return color.grayscale;
             
             Debug.LogWarning($"Cannot convert {value.GetType().Name} to float, returning 0");
             return 0f;
@@ -588,7 +588,7 @@ namespace Velocity.Code.EditorTools
                 case "Renderer": return typeof(Renderer);
                 case "Light": return typeof(Light);
                 case "Camera": return typeof(Camera);
-                case "VisualEffect": return typeof(UnityEngine.VFX.VisualEffect);
+                case "VisualEffect": return typeof(VisualEffect);
                 default: 
                     Type foundType = Type.GetType("UnityEngine." + componentName);
                     if (foundType != null) return foundType;
