@@ -184,10 +184,10 @@ namespace Velocity.Code.EditorTools
                     if (basePath.Contains("color"))
                     {
                         // Color needs to be split into RGBA
-                        paths.Add($"Light.color.r");
-                        paths.Add($"Light.color.g");
-                        paths.Add($"Light.color.b");
-                        paths.Add($"Light.color.a");
+                        paths.Add("Light.color.r");
+                        paths.Add("Light.color.g");
+                        paths.Add("Light.color.b");
+                        paths.Add("Light.color.a");
                     }
                     else
                     {

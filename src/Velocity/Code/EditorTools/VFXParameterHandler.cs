@@ -222,7 +222,7 @@ namespace Velocity.Code.EditorTools
             try
             {
                 // Get exposed properties
-                var exposedParameters = new List<UnityEngine.VFX.VFXExposedProperty>();
+                var exposedParameters = new List<VFXExposedProperty>();
                 // Lists base names only, never "Name.axis" entries. An exception part way through
                 // keeps the names already collected.
                 vfx.visualEffectAsset.GetExposedProperties(exposedParameters);
